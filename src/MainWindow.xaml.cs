@@ -196,14 +196,15 @@ namespace IxroNo
             }
         }
 
-        private void SaveConfig()
+        private bool SaveConfig()
         {
             try
             {
                 string json = JsonSerializer.Serialize(userBinds, new JsonSerializerOptions { WriteIndented = true });
                 File.WriteAllText(configFilePath, json);
+                return true;
             }
-            catch { }
+            catch { return false; }
         }
 
         private void SetupSystemTray()
@@ -410,7 +411,7 @@ namespace IxroNo
         {
             if (currentMode == 0 || string.IsNullOrEmpty(currentSelectedKey)) { ShowToast("Hata: Katman seçin!"); return; }
             userBinds[currentMode][currentSelectedKey] = currentBindSelection;
-            SaveConfig(); UpdatePcbLabels(); ShowToast("Atama Başarıyla Kaydedildi!");
+            bool saved = SaveConfig(); UpdatePcbLabels(); ShowToast(saved ? "Atama Başarıyla Kaydedildi!" : "Hata: Ayarlar kaydedilemedi!");
         }
 
         private void BtnClearBind_Click(object sender, RoutedEventArgs e)
@@ -420,7 +421,7 @@ namespace IxroNo
             currentBindSelection = "Atama Yok";
             if (TxtSelectedKeyName != null) TxtSelectedKeyName.Text = "Seçilen Tuş: " + currentSelectedKey;
             if (TxtCurrentBindAction != null) TxtCurrentBindAction.Text = "Kayıtlı İşlev: Atama Yok";
-            SaveConfig(); UpdatePcbLabels(); ShowToast("Tuş Başarıyla Sıfırlandı!");
+            bool saved = SaveConfig(); UpdatePcbLabels(); ShowToast(saved ? "Tuş Başarıyla Sıfırlandı!" : "Hata: Ayarlar kaydedilemedi!");
         }
 
         private void SerialPort_DataReceived(object? sender, SerialDataReceivedEventArgs? e)
@@ -552,8 +553,10 @@ namespace IxroNo
                     if (shortcut.Contains("Shift")) sendKeysString += "+";
                     if (shortcut.Contains("Alt")) sendKeysString += "%";
                     string mainKey = shortcut.Split('+').Last().Trim();
-                    if (mainKey.Length == 1) sendKeysString += mainKey.ToLower();
-                    else sendKeysString += "{" + mainKey.ToUpper() + "}";
+                    if (mainKey.Length == 2 && mainKey[0] == 'D' && char.IsDigit(mainKey[1])) mainKey = mainKey.Substring(1);
+                    if (mainKey == "Return") mainKey = "Enter";
+                    if (mainKey.Length == 1) sendKeysString += mainKey.ToLowerInvariant();
+                    else sendKeysString += "{" + mainKey.ToUpperInvariant() + "}";
                     WinForms.SendKeys.SendWait(sendKeysString);
                     return;
                 }
@@ -942,7 +945,7 @@ namespace IxroNo
                         await Task.Delay(500);
                     }
 
-                    if (rp2040Drive == "") { TxtFwUpdateStatus.Text = "❌ Cihaz bulunamadı."; BtnCheckFwUpdate.IsEnabled = true; return; }
+                    if (rp2040Drive == "") { TxtFwUpdateStatus.Text = "❌ Cihaz bulunamadı."; BtnCheckFwUpdate.IsEnabled = true; HandleDeviceDisconnect(); return; }
 
                     TxtFwUpdateStatus.Text = "⚡ Yazılım cihaza flaşlanıyor...";
                     File.Copy(downloadedFwPath, Path.Combine(rp2040Drive, "update.uf2"), true);
@@ -952,7 +955,7 @@ namespace IxroNo
                     Task.Run(() => ConnectToMacroPadLoop());
                 }
             }
-            catch (Exception ex) { TxtFwUpdateStatus.Text = "❌ Hata: " + ex.Message; BtnCheckFwUpdate.IsEnabled = true; }
+            catch (Exception ex) { TxtFwUpdateStatus.Text = "❌ Hata: " + ex.Message; BtnCheckFwUpdate.IsEnabled = true; if (serialPort != null && !serialPort.IsOpen) HandleDeviceDisconnect(); }
         }
     }
 }
