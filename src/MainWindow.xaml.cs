@@ -634,10 +634,10 @@ namespace IxroNo
             byte b = (byte)(selectedColor.B * brightness);
 
             string payload = $"STATE:{effect},{r},{g},{b},{speed}";
-            SendStateToDeviceSniper(payload);
+            SendStateToDevice(payload);
         }
 
-        private async void SendStateToDeviceSniper(string payload)
+        private async void SendStateToDevice(string payload)
         {
             if (serialPort == null || !serialPort.IsOpen) return;
             try { serialPort.WriteLine(payload); } catch { HandleDeviceDisconnect(); return; }
